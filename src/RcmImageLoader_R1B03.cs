@@ -4,6 +4,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.IO; // To Get the class "Directory"
+using System.Diagnostics;
 using Microsoft.Win32;
 
 namespace BraneNia.InstrumentDriver.RcmImageLoader
@@ -311,7 +312,16 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 		
 		public void WriteBinary(char ToDrive, byte[] Data)
 		{
-            throw new Exception("WriteBinary : Not implemented yet");
+			Monitor.Enter( this );
+			
+			try
+			{
+				m_FAT.WriteBinary(ToDrive, Data);
+			}
+			finally
+			{
+				Monitor.Exit( this );
+			}
 		}
 		
 		public DelegateProgress ProgressEvent
@@ -340,12 +350,34 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 		
 		public long GetDriveMetrics(char ToDrive, DriveMetric DM)
 		{
-            throw new Exception("GetDriveMetrics not implemented yet!");
+			Monitor.Enter( this );
+			
+			try
+			{
+				return m_FAT.GetDriveMetrics(ToDrive, DM);
+			}
+			finally
+			{
+				Monitor.Exit( this );
+			}
 		}
 		
 		public void WindowsFormatRemovableDrive( char ToDrive, FileSystem FS, bool QuickFormat, string Label )
 		{
-            throw new Exception("WindowsFormatRemovableDrive not implemented yet!");
+			Monitor.Enter( this );
+			
+			try
+			{
+				Process Format = Process.Start("format", ToDrive + ": /FS:" + FS + " /V:" + Label + (QuickFormat ? " /Q" : "") + " /Y");
+				
+				Format.WaitForExit();
+				if( Format.ExitCode != 0 )
+					throw new Exception("WindowsFormatRemovableDrive : format failed with exit code " + Format.ExitCode);
+			}
+			finally
+			{
+				Monitor.Exit( this );
+			}
 		}
 		
 		#endregion
