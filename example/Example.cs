@@ -12,7 +12,6 @@ class Example
 		{
 			Loader.UseImageScaling = args.Length > 2;
 			Loader.ProgressEvent = delegate(int CurrentPosition, int TotalLength) { Console.WriteLine(CurrentPosition + " / " + TotalLength); return false; };
-			Console.WriteLine("Drive ready : " + Loader.GetDriveReady(Drive));
 			Console.WriteLine("Image type : " + Loader.GetImageType(args[1]));
 			Loader.DownloadImage(Drive, args[1]);
 			foreach( object Message in Loader.GetDriverMessages() )

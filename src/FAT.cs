@@ -58,7 +58,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			return V.SectorsPerFAT > 0 && V.Clusters > 0 ? V : null;
 		}
 		
-		// At the first sector, or where the MBR's first partition starts
+		// At sector 0, or at the MBR's first partition
 		private static Volume FindVolume(Stream S)
 		{
 			Volume V = ReadVolume(S, 0);
@@ -90,7 +90,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			long Used, Sectors = V.TotalSectors;
 			
 			if( m_UseImageScaling )
-				Sectors = V.DataStart + Math.Max(ScanFAT(S, V, out Used) - 1, 0) * V.SectorsPerCluster;
+				Sectors = V.DataStart + Math.Max(ScanFAT(S, V, out Used) - 1, V.Bits == 12 ? 0 : V.Bits == 16 ? 4085 : 65525) * V.SectorsPerCluster;
 			return Sectors * V.BytesPerSector;
 		}
 		

@@ -368,7 +368,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			
 			try
 			{
-				Process Format = Process.Start("format", ToDrive + ": /FS:" + FS + " /V:" + Label + (QuickFormat ? " /Q" : "") + " /Y");
+				Process Format = Process.Start("format", ToDrive + ": /FS:" + FS + " /V:\"" + Label.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" + (QuickFormat ? " /Q" : "") + " /Y");
 				
 				Format.WaitForExit();
 				if( Format.ExitCode != 0 )

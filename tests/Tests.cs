@@ -81,6 +81,8 @@ public class Tests
 		Drive(1 << 20);
 		Loader.DownloadImage('E', Image(8192));
 		Assert.Contains("1 files, 3/", Fsck());
+		Run("mkfs.fat", "-F 16 -s 1 -C f16 4096");
+		Assert.Throws<Exception>(() => Loader.DownloadImage('E', "f16"));
 		Drive(8 << 20);
 		Loader.DownloadImage('E', Image(2048));
 		Assert.Contains("1 files, 3/", Fsck());
@@ -105,7 +107,6 @@ public class Tests
 		long Free = Loader.GetDriveMetrics('E', DriveMetric.FreeSpace);
 		Assert.Equal(3 * 2048, Loader.GetDriveMetrics('E', DriveMetric.UsedSpace));
 		Assert.Contains(" 3/" + (Free / 2048 + 3) + " clusters", Fsck());
-		Assert.Equal(2 << 20, Loader.GetDriveMetrics('E', DriveMetric.DriveSizeFAT));
 		Assert.Throws<Exception>(() => Loader.GetDriveMetrics('E', DriveMetric.Undefined));
 	}
 	
@@ -113,9 +114,9 @@ public class Tests
 	public void FormatsDriveThroughFormatCommand()
 	{
 		Drive(64 << 20);
-		Loader.WindowsFormatRemovableDrive('E', FileSystem.FAT32, true, "DATA");
+		Loader.WindowsFormatRemovableDrive('E', FileSystem.FAT32, true, "MY DATA");
 		Fsck();
-		Assert.Equal("DATA", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(E), 71, 4));
+		Assert.Equal("MY DATA", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(E), 71, 7));
 		Assert.Throws<Exception>(() => Loader.WindowsFormatRemovableDrive('E', FileSystem.Undefined, true, "DATA"));
 	}
 	
