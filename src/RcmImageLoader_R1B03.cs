@@ -83,8 +83,8 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 	#region RcmImageLoader
 
 	[ComVisible(true)]
-	[Guid("9E5BE73B-72D2-4edd-8D59-3358C04D726B")]
-	[ProgId( RcmImageLoader.VersionIndependentProgID + ".R1B03" )]
+	[Guid(RcmImageLoader.CLSID)]
+	[ProgId( RcmImageLoader.ProgId )]
 	[ClassInterface(ClassInterfaceType.None)]
 	[Description("Image downloader")]
 	public class RcmImageLoader : IImageLoader, IDisposable
@@ -148,7 +148,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 				regKeyCurVer.Close();
 				
 				RegistryKey regKeyPerCLSID = regKey.CreateSubKey(@"CLSID\" + CLSID + @"\VersionIndependentProgID");
-				regKeyPerCLSID.SetValue(null, "BraneNia.RcmImageLoader");
+				regKeyPerCLSID.SetValue(null, VersionIndependentProgID);
 				regKeyPerCLSID.Close();
 			}
 			catch(Exception e)
