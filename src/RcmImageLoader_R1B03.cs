@@ -111,7 +111,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			
 			Dispose(false);
 		}
-		private void Dispose(bool disposable)
+		private void Dispose(bool disposing)
 		{
 			// Check to see if Dispose has already been called.
 			if( !disposed )
@@ -296,7 +296,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			
 			try
 			{
-				ready = System.IO.Directory.Exists(Drive + ":\\");
+				ready = Directory.Exists(Drive + ":\\");
 			}
 			catch(Exception e)
 			{
