@@ -51,7 +51,7 @@ namespace BraneNia.InstrumentDriver.RcmImageLoader
 			byte[] PBR = ReadSector(S, Offset);
 			int BPS = BitConverter.ToUInt16(PBR, 11);
 			
-			if( (PBR[0] != 0xEB && PBR[0] != 0xE9) || BitConverter.ToUInt16(PBR, 510) != 0xAA55 || BPS == 0 || BPS % 512 != 0 ||
+			if( (PBR[0] != 0xEB && PBR[0] != 0xE9) || BitConverter.ToUInt16(PBR, 510) != 0xAA55 || BPS == 0 || BPS % SectorSize != 0 ||
 				PBR[13] == 0 || BitConverter.ToUInt16(PBR, 14) == 0 || PBR[16] == 0 )
 				return null;
 			Volume V = new Volume(PBR, Offset);
